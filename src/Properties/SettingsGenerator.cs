@@ -1,0 +1,20 @@
+namespace KoneElevatorDriverService.Properties
+{
+	
+	[global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "16.6.0.0")]
+	internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase {
+		
+		/// <summary>
+		/// The synchronized wrapper lets threads share the single instance without extra locking
+		/// around settings access.
+		/// </summary>
+		private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+		
+		public static Settings Default {
+			get {
+				return defaultInstance;
+			}
+		}
+	}
+}

@@ -1,0 +1,16 @@
+namespace KoneElevatorDriverService
+
+{
+    partial class WindowsService
+    {
+        System.ComponentModel.IContainer components;
+
+
+        void InitializeComponent()
+        {
+            components = new System.ComponentModel.Container();
+
+            this.ServiceName = "Kone Elevator Driver Service";
+        }
+    }
+}
