@@ -81,5 +81,100 @@ namespace KoneElevatorDriverService.Tests
                 listener.Stop();
             }
         }
+
+        [Fact]
+        public void LostServerCommunication_StopsService()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, Port);
+            listener.Start();
+            try
+            {
+                TcpClient server;
+                WindowsService service = Connected(listener, out server);
+                server.Close();
+                Assert.True(SpinWait.SpinUntil(() => Field(service, "_driverInstance") == null, Bound));
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void OnStop_ShutsDriverDownAndClosesConnection()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, Port);
+            listener.Start();
+            try
+            {
+                TcpClient server;
+                WindowsService service = Connected(listener, out server);
+                using (server)
+                {
+                    OnStop(service);
+                    Assert.Null(Field(service, "_driverInstance"));
+                    server.ReceiveTimeout = (int)Bound.TotalMilliseconds;
+                    Assert.Equal(0, server.GetStream().Read(new byte[1], 0, 1));
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Notes when the trace level handler traces an exception.
+        /// </summary>
+        private sealed class HandlerTrace : TraceListener
+        {
+            public readonly ManualResetEventSlim Traced = new ManualResetEventSlim();
+
+            public override void Write(string message)
+            {
+            }
+
+            public override void WriteLine(string message)
+            {
+                if (message.StartsWith("KoneElevatorDriverWindowsService.TraceSwitchEventHandler got exception as "))
+                {
+                    Traced.Set();
+                }
+            }
+        }
+
+        [Fact]
+        public void TraceLevelLine_SetsDriverSwitchOfDriverAssemblyOnly()
+        {
+            TraceSwitch driverSwitch = (TraceSwitch)typeof(KoneServerComponent).GetField("_traceSwitch", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            string driver = typeof(KoneServerComponent).Assembly.FullName + "|" + driverSwitch.DisplayName + "|";
+            HandlerTrace handlerTrace = new HandlerTrace();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, Port);
+            listener.Start();
+            Trace.Listeners.Add(handlerTrace);
+            try
+            {
+                TcpClient server;
+                WindowsService service = Connected(listener, out server);
+                using (server)
+                {
+                    StreamWriter writer = new StreamWriter(server.GetStream()) { AutoFlush = true };
+                    writer.WriteLine(driver + "4");
+                    Assert.True(SpinWait.SpinUntil(() => driverSwitch.Level == TraceLevel.Verbose, Bound));
+
+                    // Another assembly's line is ignored; level 9 is traced and ignored.
+                    writer.WriteLine(typeof(WindowsService).Assembly.FullName + "|" + driverSwitch.DisplayName + "|1");
+                    writer.WriteLine(driver + "9");
+                    Assert.True(handlerTrace.Traced.Wait(Bound));
+                    Assert.Equal(TraceLevel.Verbose, driverSwitch.Level);
+                    OnStop(service);
+                }
+            }
+            finally
+            {
+                Trace.Listeners.Remove(handlerTrace);
+                listener.Stop();
+            }
+        }
     }
 }
