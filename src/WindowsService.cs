@@ -293,7 +293,7 @@ namespace KoneElevatorDriverService
                 exception = exception.InnerException;
             }
 
-            EventLog log = new EventLog();
+            EventLog log = new EventLog("Application", ".", m_Source);
 
             if (!EventLog.SourceExists(m_Source))
                 EventLog.CreateEventSource(m_Source, "Application");

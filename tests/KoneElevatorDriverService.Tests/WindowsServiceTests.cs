@@ -176,5 +176,29 @@ namespace KoneElevatorDriverService.Tests
                 listener.Stop();
             }
         }
+
+        [Fact]
+        public void UnhandledException_IsWrittenToApplicationLog()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + folder);
+            try
+            {
+                Exception exception = new InvalidOperationException("outer failure", new ArgumentException("inner failure"));
+                new WindowsService().UnhandledExceptionEventHandler(null, new UnhandledExceptionEventArgs(exception, false));
+
+                EventLogEntry entry = new EventLog("Application").Entries.Cast<EventLogEntry>().Single();
+                Assert.Equal("KoneElevator.Server", entry.Source);
+                Assert.Equal(EventLogEntryType.Error, entry.EntryType);
+                int outer = entry.Message.IndexOf("type=System.InvalidOperationException\r\n\r\nmessage=outer failure");
+                int inner = entry.Message.IndexOf("type=System.ArgumentException\r\n\r\nmessage=inner failure");
+                Assert.True(outer >= 0 && inner > outer, entry.Message);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }
