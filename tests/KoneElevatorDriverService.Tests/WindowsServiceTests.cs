@@ -8,7 +8,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 
-using KoneElevatorDriverService;
 using TSP.Elevator.ServerComponent.Kone;
 using Xunit;
 
@@ -23,11 +22,6 @@ namespace KoneElevatorDriverService.Tests
     {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
         private static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
-
-        private static int Port
-        {
-            get { return int.Parse(ConfigurationManager.AppSettings["CrossFireServer"].Split(':')[1]); }
-        }
 
         private static object Field(WindowsService service, string name)
         {
@@ -48,12 +42,27 @@ namespace KoneElevatorDriverService.Tests
             typeof(WindowsService).GetMethod("OnStop", Private).Invoke(service, null);
         }
 
-        private static WindowsService Connected(TcpListener listener, out TcpClient server)
+        /// <summary>
+        /// Listens on the port of the CrossFireServer setting, connects the service to it and runs
+        /// the test with the listener's side of the connection.
+        /// </summary>
+        private static void Connected(WindowsService service, Action<TcpClient> test)
         {
-            WindowsService service = new WindowsService();
-            ConnectToServer(service);
-            server = listener.AcceptTcpClient();
-            return service;
+            int port = int.Parse(ConfigurationManager.AppSettings["CrossFireServer"].Split(':')[1]);
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            try
+            {
+                ConnectToServer(service);
+                using (TcpClient server = listener.AcceptTcpClient())
+                {
+                    test(server);
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]
@@ -64,63 +73,36 @@ namespace KoneElevatorDriverService.Tests
             Assert.False((bool)Field(service, "_loaded"));
             Assert.Null(Field(service, "_driverInstance"));
 
-            TcpListener listener = new TcpListener(IPAddress.Loopback, Port);
-            listener.Start();
-            try
+            Connected(service, server =>
             {
-                ConnectToServer(service);
-                using (listener.AcceptTcpClient())
-                {
-                    Assert.True((bool)Field(service, "_loaded"));
-                    Assert.Same(KoneServerComponent.Instance, Field(service, "_driverInstance"));
-                    OnStop(service);
-                }
-            }
-            finally
-            {
-                listener.Stop();
-            }
+                Assert.True((bool)Field(service, "_loaded"));
+                Assert.Same(KoneServerComponent.Instance, Field(service, "_driverInstance"));
+                OnStop(service);
+            });
         }
 
         [Fact]
         public void LostServerCommunication_StopsService()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, Port);
-            listener.Start();
-            try
+            WindowsService service = new WindowsService();
+            Connected(service, server =>
             {
-                TcpClient server;
-                WindowsService service = Connected(listener, out server);
                 server.Close();
                 Assert.True(SpinWait.SpinUntil(() => Field(service, "_driverInstance") == null, Bound));
-            }
-            finally
-            {
-                listener.Stop();
-            }
+            });
         }
 
         [Fact]
         public void OnStop_ShutsDriverDownAndClosesConnection()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, Port);
-            listener.Start();
-            try
+            WindowsService service = new WindowsService();
+            Connected(service, server =>
             {
-                TcpClient server;
-                WindowsService service = Connected(listener, out server);
-                using (server)
-                {
-                    OnStop(service);
-                    Assert.Null(Field(service, "_driverInstance"));
-                    server.ReceiveTimeout = (int)Bound.TotalMilliseconds;
-                    Assert.Equal(0, server.GetStream().Read(new byte[1], 0, 1));
-                }
-            }
-            finally
-            {
-                listener.Stop();
-            }
+                OnStop(service);
+                Assert.Null(Field(service, "_driverInstance"));
+                server.ReceiveTimeout = (int)Bound.TotalMilliseconds;
+                Assert.Equal(0, server.GetStream().Read(new byte[1], 0, 1));
+            });
         }
 
         /// <summary>
@@ -147,33 +129,29 @@ namespace KoneElevatorDriverService.Tests
         public void TraceLevelLine_SetsDriverSwitchOfDriverAssemblyOnly()
         {
             TraceSwitch driverSwitch = (TraceSwitch)typeof(KoneServerComponent).GetField("_traceSwitch", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            string driver = typeof(KoneServerComponent).Assembly.FullName + "|" + driverSwitch.DisplayName + "|";
+            string driverLine = typeof(KoneServerComponent).Assembly.FullName + "|" + driverSwitch.DisplayName + "|";
             HandlerTrace handlerTrace = new HandlerTrace();
-            TcpListener listener = new TcpListener(IPAddress.Loopback, Port);
-            listener.Start();
             Trace.Listeners.Add(handlerTrace);
             try
             {
-                TcpClient server;
-                WindowsService service = Connected(listener, out server);
-                using (server)
+                WindowsService service = new WindowsService();
+                Connected(service, server =>
                 {
                     StreamWriter writer = new StreamWriter(server.GetStream()) { AutoFlush = true };
-                    writer.WriteLine(driver + "4");
+                    writer.WriteLine(driverLine + "4");
                     Assert.True(SpinWait.SpinUntil(() => driverSwitch.Level == TraceLevel.Verbose, Bound));
 
                     // Another assembly's line is ignored; level 9 is traced and ignored.
                     writer.WriteLine(typeof(WindowsService).Assembly.FullName + "|" + driverSwitch.DisplayName + "|1");
-                    writer.WriteLine(driver + "9");
+                    writer.WriteLine(driverLine + "9");
                     Assert.True(handlerTrace.Traced.Wait(Bound));
                     Assert.Equal(TraceLevel.Verbose, driverSwitch.Level);
                     OnStop(service);
-                }
+                });
             }
             finally
             {
                 Trace.Listeners.Remove(handlerTrace);
-                listener.Stop();
             }
         }
 
