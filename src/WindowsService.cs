@@ -201,9 +201,8 @@ namespace KoneElevatorDriverService
 
         private void ClientServerConnection_LostServerCommunication(object sender, EventArgs e)
         {
-            // Runs the teardown directly; the service control manager is not asked to stop the
-            // service.
-            OnStop();
+            // Stops the service, which runs the teardown in OnStop.
+            Stop();
         }
 
 
@@ -219,6 +218,12 @@ namespace KoneElevatorDriverService
                     if (_traceLogger != null)
                     {
                         _traceLogger.Dispose();
+                    }
+
+                    if (_commTimer != null)
+                    {
+                        _commTimer.Dispose();
+                        _commTimer = null;
                     }
 
                     if (_checkServiceTimer != null)
@@ -259,12 +264,13 @@ namespace KoneElevatorDriverService
 
                     _driverInstance.Connect();
                     // This is set only after Connect returns. If Connect throws, the flag stays
-                    // false.
+                    // false and the service is stopped.
                     _loaded = true;
                 }
                 catch (Exception e)
                 {
                     System.Diagnostics.Trace.WriteLine("KoneElevatorDriverWindowsService.StartProcess got exception as " + e.Message);
+                    Stop();
                 }
             }
         }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 
 using TSP.Elevator.ServerComponent.Kone;
@@ -89,6 +90,17 @@ namespace KoneElevatorDriverService.Tests
             {
                 server.Close();
                 Assert.True(SpinWait.SpinUntil(() => Field(service, "_driverInstance") == null, Bound));
+            });
+
+            // Under mono-service, Stop asks the host through this event, and the host runs OnStop.
+            WindowsService hosted = new WindowsService();
+            ManualResetEvent hostStop = new ManualResetEvent(false);
+            typeof(ServiceBase).GetField("stop_event", Private).SetValue(hosted, hostStop);
+            Connected(hosted, server =>
+            {
+                server.Close();
+                Assert.True(hostStop.WaitOne(Bound));
+                OnStop(hosted);
             });
         }
 
