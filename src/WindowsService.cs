@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Configuration;
 using System.Diagnostics;
-using System.Globalization;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
@@ -279,7 +278,7 @@ namespace KoneElevatorDriverService
         {
             // Entries are written to the Application log under this source, which is created on
             // first use.
-            string m_Source = string.Format(CultureInfo.InvariantCulture, "KoneElevator.Server");
+            string source = "KoneElevator.Server";
 
             StringBuilder error = new StringBuilder("\r\n\r\nUnhandledException logged by UnhandledExceptionModule.dll:\r\n\r\nappId=");
 
@@ -299,10 +298,10 @@ namespace KoneElevatorDriverService
                 exception = exception.InnerException;
             }
 
-            EventLog log = new EventLog("Application", ".", m_Source);
+            EventLog log = new EventLog("Application", ".", source);
 
-            if (!EventLog.SourceExists(m_Source))
-                EventLog.CreateEventSource(m_Source, "Application");
+            if (!EventLog.SourceExists(source))
+                EventLog.CreateEventSource(source, "Application");
 
             log.WriteEntry(error.ToString(), EventLogEntryType.Error);
 
