@@ -111,17 +111,8 @@ namespace KoneElevatorDriverService
                         {
                             if (field.FieldType == typeof(TraceSwitch))
                             {
-                                TraceSwitch traceSwitch = null;
-                                try
-                                {
-                                    // The target is null because the fields are static.
-                                    traceSwitch = (TraceSwitch)driverType.InvokeMember(field.Name, invokeBindingFlags, null, null, null);
-                                }
-
-                                catch (Exception)
-                                {
-                                    throw;
-                                }
+                                // The target is null because the fields are static.
+                                TraceSwitch traceSwitch = (TraceSwitch)driverType.InvokeMember(field.Name, invokeBindingFlags, null, null, null);
                                 if (traceSwitch != null && traceSwitch.DisplayName == switchName)
                                 {
                                     // The TraceSwitch.Level setter throws for values outside
