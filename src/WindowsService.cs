@@ -105,9 +105,9 @@ namespace KoneElevatorDriverService
                     {
                         // DeclaredOnly limits the scan to static fields declared on the driver
                         // type itself, not on its base types.
-                        const BindingFlags mBindingFlags = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public | BindingFlags.DeclaredOnly | BindingFlags.GetField;
+                        const BindingFlags scanBindingFlags = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public | BindingFlags.DeclaredOnly | BindingFlags.GetField;
                         const BindingFlags invokeBindingFlags = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public | BindingFlags.GetField;
-                        foreach (FieldInfo field in driverType.GetFields(mBindingFlags))
+                        foreach (FieldInfo field in driverType.GetFields(scanBindingFlags))
                         {
                             if (field.FieldType == typeof(TraceSwitch))
                             {
