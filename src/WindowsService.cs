@@ -161,7 +161,7 @@ namespace KoneElevatorDriverService
             {
                 try
                 {
-                    bool foundCrossFireServiceActive = false;
+                    bool foundCrossFireServiceNotRunning = false;
 
                     foreach (ServiceController sc in ServiceController.GetServices())
                     {
@@ -171,13 +171,13 @@ namespace KoneElevatorDriverService
                             // running. If it is not listed at all, nothing happens.
                             if (sc.Status != ServiceControllerStatus.Running)
                             {
-                                foundCrossFireServiceActive = true;
+                                foundCrossFireServiceNotRunning = true;
                             }
                             break;
                         }
                     }
 
-                    if (foundCrossFireServiceActive)
+                    if (foundCrossFireServiceNotRunning)
                     {
                         Stop();
                     }
